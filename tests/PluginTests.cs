@@ -1,0 +1,82 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace TTSCompanyFix.Tests
+{
+    // Each test starts the built plug-in from its own game folder through the example host.
+    public class PluginTests : IDisposable
+    {
+        private const string TargetFolderName = "SyriNia-TTSCompanyFix";
+
+        private const string SubFolderName = "mirimex-lab-TTSCompanyFix";
+
+        private readonly string game = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+        public void Dispose()
+        {
+            Directory.Delete(game, true);
+        }
+
+        private string Plugins(string folder)
+        {
+            return Path.Combine(game, "BepInEx", "plugins", folder);
+        }
+
+        private void PlaceDll(string folder)
+        {
+            Directory.CreateDirectory(Plugins(folder));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "0TTSCompanyFix.dll"), Path.Combine(Plugins(folder), "0TTSCompanyFix.dll"));
+        }
+
+        private string Start()
+        {
+            ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
+            start.ArgumentList.Add(game);
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
+        [Fact]
+        public void MovesSubfolderFilesUpAndLeavesItsDll()
+        {
+            string target = Plugins(TargetFolderName);
+            string sub = Path.Combine(target, SubFolderName);
+            PlaceDll(sub);
+            Directory.CreateDirectory(Path.Combine(sub, "nested"));
+            File.WriteAllText(Path.Combine(sub, "a.txt"), "new");
+            File.WriteAllText(Path.Combine(sub, "nested", "b.txt"), "b");
+            File.WriteAllText(Path.Combine(target, "a.txt"), "old");
+
+            Assert.Contains("Moved 2 file(s)", Start());
+            Assert.Equal("new", File.ReadAllText(Path.Combine(target, "a.txt")));
+            Assert.Equal("b", File.ReadAllText(Path.Combine(target, "nested", "b.txt")));
+            Assert.Equal(new[] { Path.Combine(sub, "0TTSCompanyFix.dll") }, Directory.GetFiles(sub, "*", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public void WarnsAndWritesNothingWithoutPackageFolder()
+        {
+            PlaceDll("Other");
+
+            Assert.Contains("Could not find '" + TargetFolderName + "'", Start());
+            Assert.Equal(4, Directory.GetFileSystemEntries(game, "*", SearchOption.AllDirectories).Length);
+        }
+
+        [Fact]
+        public void WarnsWithoutSubfolderAndGoesOnToVoices()
+        {
+            PlaceDll(TargetFolderName);
+
+            string output = Start();
+            Assert.Contains("Subfolder '" + SubFolderName + "' not found", output);
+            Assert.Contains("'TTS-Company-Voices':", output);
+        }
+    }
+}
