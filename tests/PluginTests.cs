@@ -78,5 +78,26 @@ namespace TTSCompanyFix.Tests
             Assert.Contains("Subfolder '" + SubFolderName + "' not found", output);
             Assert.Contains("'TTS-Company-Voices':", output);
         }
+
+        [Fact]
+        public void WritesEmbeddedVoicesOnceAndReplacesOtherLengths()
+        {
+            PlaceDll(TargetFolderName);
+            string voices = Path.Combine(Plugins(TargetFolderName), "TTS-Company-Voices");
+            string model = Path.Combine(voices, "placeholder-voice.onnx");
+
+            Assert.Contains("2 written, 0 already present", Start());
+            foreach (string name in new[] { "placeholder-voice.onnx", "placeholder-voice.onnx.json" })
+            {
+                Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Voices", name)), File.ReadAllBytes(Path.Combine(voices, name)));
+            }
+
+            Assert.Contains("0 written, 2 already present", Start());
+
+            File.WriteAllText(model, "another length");
+            File.SetAttributes(model, FileAttributes.ReadOnly);
+            Assert.Contains("1 written, 1 already present", Start());
+            Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Voices", "placeholder-voice.onnx")), File.ReadAllBytes(model));
+        }
     }
 }
