@@ -24,10 +24,10 @@ namespace TTSCompanyFix.Tests
             return Path.Combine(game, "BepInEx", "plugins", folder);
         }
 
-        private void PlaceDll(string folder)
+        private static void PlaceDll(string dir)
         {
-            Directory.CreateDirectory(Plugins(folder));
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "0TTSCompanyFix.dll"), Path.Combine(Plugins(folder), "0TTSCompanyFix.dll"));
+            Directory.CreateDirectory(dir);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "0TTSCompanyFix.dll"), Path.Combine(dir, "0TTSCompanyFix.dll"));
         }
 
         private string Start()
@@ -63,7 +63,7 @@ namespace TTSCompanyFix.Tests
         [Fact]
         public void WarnsAndWritesNothingWithoutPackageFolder()
         {
-            PlaceDll("Other");
+            PlaceDll(Plugins("Other"));
 
             Assert.Contains("Could not find '" + TargetFolderName + "'", Start());
             Assert.Equal(4, Directory.GetFileSystemEntries(game, "*", SearchOption.AllDirectories).Length);
@@ -72,7 +72,7 @@ namespace TTSCompanyFix.Tests
         [Fact]
         public void WarnsWithoutSubfolderAndGoesOnToVoices()
         {
-            PlaceDll(TargetFolderName);
+            PlaceDll(Plugins(TargetFolderName));
 
             string output = Start();
             Assert.Contains("Subfolder '" + SubFolderName + "' not found", output);
@@ -82,14 +82,15 @@ namespace TTSCompanyFix.Tests
         [Fact]
         public void WritesEmbeddedVoicesOnceAndReplacesOtherLengths()
         {
-            PlaceDll(TargetFolderName);
+            PlaceDll(Plugins(TargetFolderName));
             string voices = Path.Combine(Plugins(TargetFolderName), "TTS-Company-Voices");
             string model = Path.Combine(voices, "placeholder-voice.onnx");
+            string embedded = Path.Combine(AppContext.BaseDirectory, "Voices");
 
             Assert.Contains("2 written, 0 already present", Start());
             foreach (string name in new[] { "placeholder-voice.onnx", "placeholder-voice.onnx.json" })
             {
-                Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Voices", name)), File.ReadAllBytes(Path.Combine(voices, name)));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(embedded, name)), File.ReadAllBytes(Path.Combine(voices, name)));
             }
 
             Assert.Contains("0 written, 2 already present", Start());
@@ -97,7 +98,7 @@ namespace TTSCompanyFix.Tests
             File.WriteAllText(model, "another length");
             File.SetAttributes(model, FileAttributes.ReadOnly);
             Assert.Contains("1 written, 1 already present", Start());
-            Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Voices", "placeholder-voice.onnx")), File.ReadAllBytes(model));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(embedded, "placeholder-voice.onnx")), File.ReadAllBytes(model));
         }
     }
 }
