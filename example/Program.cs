@@ -16,8 +16,14 @@ namespace Example
             foreach (string dllPath in Directory.GetFiles(pluginsDir, "*.dll", SearchOption.AllDirectories))
             {
                 // Its own load context, so that the plug-in's Location is its place in the game folder;
-                // BepInEx resolves to the one this host loaded.
-                Assembly assembly = new AssemblyLoadContext(dllPath).LoadFromAssemblyPath(dllPath);
+                // BepInEx resolves to the one this host loaded; other libraries come from the plugins folder, as in BepInEx.
+                AssemblyLoadContext context = new AssemblyLoadContext(dllPath);
+                context.Resolving += (self, name) =>
+                {
+                    string[] found = Directory.GetFiles(pluginsDir, name.Name + ".dll", SearchOption.AllDirectories);
+                    return found.Length > 0 ? self.LoadFromAssemblyPath(found[0]) : null;
+                };
+                Assembly assembly = context.LoadFromAssemblyPath(dllPath);
                 foreach (Type type in assembly.GetTypes())
                 {
                     if (!type.IsSubclassOf(typeof(BaseUnityPlugin)) || type.GetCustomAttribute<BepInPlugin>() == null)

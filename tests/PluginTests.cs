@@ -39,6 +39,7 @@ namespace TTSCompanyFix.Tests
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
                 return output;
             }
         }
@@ -77,6 +78,19 @@ namespace TTSCompanyFix.Tests
             string output = Start();
             Assert.Contains("Subfolder '" + SubFolderName + "' not found", output);
             Assert.Contains("'TTS-Company-Voices':", output);
+        }
+
+        [Fact]
+        public void LoadsLibrariesBesideOtherPlugins()
+        {
+            PlaceDll(Plugins(TargetFolderName));
+            Directory.CreateDirectory(Plugins("Other"));
+            foreach (string name in new[] { "xunit.core.dll", "xunit.abstractions.dll" })
+            {
+                File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(Plugins("Other"), name));
+            }
+
+            Assert.Contains("'TTS-Company-Voices':", Start());
         }
 
         [Fact]
