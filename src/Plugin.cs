@@ -88,8 +88,7 @@ namespace TTSCompanyFix
             int moved = 0;
             int failed = 0;
 
-            string[] files = Directory.GetFiles(subDir, "*", SearchOption.AllDirectories);
-            foreach (string src in files)
+            foreach (string src in Directory.GetFiles(subDir, "*", SearchOption.AllDirectories))
             {
                 if (string.Equals(src, dllPath, StringComparison.OrdinalIgnoreCase))
                 {
@@ -131,8 +130,7 @@ namespace TTSCompanyFix
             int skipped = 0;
             int failed = 0;
 
-            string[] names = assembly.GetManifestResourceNames();
-            foreach (string fullName in names)
+            foreach (string fullName in assembly.GetManifestResourceNames())
             {
                 if (!fullName.StartsWith(EmbeddedVoicesPrefix, StringComparison.Ordinal))
                 {
@@ -198,8 +196,7 @@ namespace TTSCompanyFix
                     return current;
                 }
 
-                string[] children = Directory.GetDirectories(current);
-                foreach (string child in children)
+                foreach (string child in Directory.GetDirectories(current))
                 {
                     if (string.Equals(Path.GetFileName(child), folderName, StringComparison.OrdinalIgnoreCase))
                     {
